@@ -54,7 +54,7 @@ public static class MpcServer
         bool webJobOnly = !string.Equals(Environment.GetEnvironmentVariable("AUTOCAD_MCP_WEB_JOB_ONLY"), "0", StringComparison.OrdinalIgnoreCase);
         var mcpBuilder = builder.Services
             .AddMcpServer()
-            .WithHttpTransport(options => options.SessionMode = ModelContextProtocol.AspNetCore.HttpServerSessionMode.AlwaysCreateSession);
+            .WithHttpTransport(options => options.SessionMode = ModelContextProtocol.AspNetCore.HttpServerSessionMode.Stateful);
         if (webJobOnly)
         {
             Console.Error.WriteLine("MCP surface: WEB-SAFE (9 alat, berasaskan kerja) | autocad_eval tidak didedahkan");

@@ -224,7 +224,12 @@ namespace AutocadMcpAi
             if (args.Any(a => string.Equals(a, "--version", StringComparison.OrdinalIgnoreCase)
                            || string.Equals(a, "-v", StringComparison.OrdinalIgnoreCase)))
             {
+#if WINDOWS
                 Console.WriteLine("AutoCAD MCP AI " + Application.ProductVersion);
+#else
+                Console.WriteLine("AutoCAD MCP AI " + System.Reflection.CustomAttributeExtensions
+                    .GetCustomAttribute<System.Reflection.AssemblyInformationalVersionAttribute>(typeof(Program).Assembly)?.InformationalVersion);
+#endif
                 Console.WriteLine("Tagline    : For ALL AI - MCP - AutoCAD");
                 Console.WriteLine("Permukaan  : Web AI (HTTP /mcp, web-safe) + Desktop AI (stdio --mcp, penuh)");
                 Console.WriteLine("Aplikasi   : " + AppContext.BaseDirectory);
@@ -294,7 +299,12 @@ namespace AutocadMcpAi
             if (args.Any(a => string.Equals(a, "--hwid", StringComparison.OrdinalIgnoreCase)))
             {
                 string v = AutocadMcpAi.Licensing.HardwareFingerprint.Value;
+#if WINDOWS
                 Console.WriteLine("AutoCAD MCP AI " + Application.ProductVersion);
+#else
+                Console.WriteLine("AutoCAD MCP AI " + System.Reflection.CustomAttributeExtensions
+                    .GetCustomAttribute<System.Reflection.AssemblyInformationalVersionAttribute>(typeof(Program).Assembly)?.InformationalVersion);
+#endif
                 Console.WriteLine("Cap jari perkakasan : " + (v ?? "(tidak tersedia - sumber tidak mencukupi)"));
                 Console.WriteLine("PC                  : " + Environment.MachineName);
 
@@ -340,8 +350,12 @@ namespace AutocadMcpAi
                 return;
             }
 
+#if WINDOWS
             ApplicationConfiguration.Initialize();
             Application.Run(new MainForm());
+#else
+            Console.Error.WriteLine("Tetingkap WinForms: jalankan  mono Autocad_MCP_Ai.exe  (binaan legacy).");
+#endif
         }
 
         /// <summary>
@@ -386,21 +400,30 @@ namespace AutocadMcpAi
                     // Tuntutan gagal - terus buka borang.
                 }
 
+#if WINDOWS
                 using var f = new LicenceForm(gate);
                 f.ShowDialog();
                 // Re-read after the form closes, because the form may have changed the licence
                 // state.
                 gate.Initialize();
                 return gate.CanRunMcp;
+#else
+                throw new InvalidOperationException(gate.Message);
+#endif
             }
             catch
             {
+#if WINDOWS
                 MessageBox.Show(
                     "Lesen tidak sah atau tamat tempoh, jadi aplikasi tidak boleh dimulakan.\r\n\r\n"
                     + gate.Message
                     + "\r\n\r\nBeli lesen di:\r\n"
                     + AutocadMcpAi.Licensing.LicenceClient.BuyUrl("tahunan"),
                     "AutoCAD MCP AI", MessageBoxButtons.OK, MessageBoxIcon.Warning);
+#else
+                Console.Error.WriteLine("Lesen tidak sah atau tamat tempoh: " + gate.Message
+                    + " | Beli lesen di: " + AutocadMcpAi.Licensing.LicenceClient.BuyUrl("tahunan"));
+#endif
                 return false;
             }
         }
@@ -422,8 +445,12 @@ namespace AutocadMcpAi
             }
             catch (Exception ex)
             {
+#if WINDOWS
                 MessageBox.Show("Ralat semasa menyemak lesen: " + ex.Message,
                     "AutoCAD MCP AI", MessageBoxButtons.OK, MessageBoxIcon.Error);
+#else
+                Console.Error.WriteLine("Ralat semasa menyemak lesen: " + ex.Message);
+#endif
                 return;
             }
 
@@ -472,6 +499,7 @@ namespace AutocadMcpAi
                 string log = Path.Combine(AppContext.BaseDirectory, "UI_HOST_ERROR.log");
                 try { File.AppendAllText(log, $"[{DateTime.Now:O}] Port {port} in use after wait{Environment.NewLine}"); } catch { }
                 Console.Error.WriteLine($"UI host error: port {port} still in use");
+#if WINDOWS
                 if (!noWindow)
                 {
                     try
@@ -480,6 +508,7 @@ namespace AutocadMcpAi
                     }
                     catch { }
                 }
+#endif
                 return;
             }
 

@@ -1,0 +1,6 @@
+namespace AutocadMcpAi;
+
+public static class GeminiApiBootstrap
+{
+    public static Task RunAsync() => throw new NotImplementedException();
+}

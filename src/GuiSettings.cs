@@ -1,0 +1,6 @@
+namespace AutocadMcpAi;
+
+public static class GuiSettings
+{
+    public static float LoadUiScale() => throw new NotImplementedException();
+}

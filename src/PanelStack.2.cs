@@ -1,0 +1,6 @@
+namespace AutocadMcpAi;
+
+sealed partial class PanelStack
+{
+    public void Apply() { throw new NotImplementedException(); }
+}
