@@ -1,0 +1,6 @@
+namespace StandInServer;
+
+public static class UpdateStandIn
+{
+    public static void MapUpdateStandIn(this WebApplication app) { }
+}
