@@ -16,7 +16,8 @@ public static class AiConnectionStore
     private static readonly object Gate = new();
 
     public static string StorageDirectory =>
-        Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "AutocadMcpAi");
+        Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData,
+            Environment.SpecialFolderOption.Create), "AutocadMcpAi");
 
     private static string SelectionPath => Path.Combine(StorageDirectory, "ai-connection.json");
     private static string SessionsPath => Path.Combine(StorageDirectory, "web-sessions.json");
