@@ -286,7 +286,8 @@ namespace AutocadMcpAi
                 return;
             }
 
-            if (args.Any(a => string.Equals(a, "--diagnosa-lesen", StringComparison.OrdinalIgnoreCase)))
+            if (args.Any(a => string.Equals(a, "--diagnosa-lesen", StringComparison.OrdinalIgnoreCase)
+                           || a.StartsWith("--diagnosa-lesen=", StringComparison.OrdinalIgnoreCase)))
             {
                 // The value is trimmed and lower-cased before use. A missing value becomes "". The
                 // method's return value becomes the exit code.
