@@ -1,4 +1,5 @@
 using System.Diagnostics;
+using System.Runtime.CompilerServices;
 
 namespace AutocadMcpAi;
 
@@ -8,6 +9,19 @@ namespace AutocadMcpAi;
 /// </summary>
 internal static class Compat
 {
+    /// <summary>
+    /// Under Mono an exception left unhandled in an event handler ends the program (Mono prints
+    /// it and exits), where .NET Framework reports it and lets the user carry on; here it is
+    /// shown in a message box and the window stays open.
+    /// </summary>
+    [ModuleInitializer]
+    internal static void ShowUiExceptionsUnderMono()
+    {
+        if (Type.GetType("Mono.Runtime") == null) return;
+        Application.ThreadException += (_, e) =>
+            MessageBox.Show("Ralat: " + e.Exception.Message, "AutoCAD MCP AI", MessageBoxButtons.OK, MessageBoxIcon.Error);
+    }
+
     extension(Environment)
     {
         /// <summary>The main program's apphost beside this exe (Autocad_MCP_Ai.exe on Windows).</summary>

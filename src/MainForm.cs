@@ -747,7 +747,7 @@ Example of a complete, valid plan:
         _logBox.Font = new Font("Consolas", UiFontSize);
         _logBox.BackColor = Color.White;
         _logBox.Location = new Point(18, 27);
-        _logBox.Size = new Size(950, 305);
+        _logBox.Size = new Size(950, 150);
         _logBox.Anchor = AnchorStyles.Top | AnchorStyles.Left | AnchorStyles.Right | AnchorStyles.Bottom;
         group.Controls.Add(_logBox);
         Button clearLogButton = MakeButton(Localization.T("btn.clearLog"), 990, 27, 140, 35);

@@ -25,6 +25,14 @@ sealed partial class PanelStack
                 if (!_designWidths.ContainsKey(panel)) _designWidths[panel] = panel.Width;
                 int width = _designWidths[panel];
                 item.CurrentHeight = item.Collapsed ? item.CollapsedHeight : item.ExpandedHeight;
+                // The last panel stretches down to the visible bottom of the host (less its margin
+                // and the gap MainForm counts after each panel) when there is room, as MainForm's
+                // log section, whose text box is taller than its design height, expects.
+                if (item == _items[_items.Count - 1] && !item.Collapsed)
+                {
+                    int bottom = Math.Min(_stackHost.ClientSize.Height, (_stackHost.Parent?.ClientSize.Height ?? 0) - _stackHost.Top);
+                    item.CurrentHeight = Math.Max(item.CurrentHeight, bottom - _outerMargin.Bottom - 6 - y);
+                }
                 panel.SetBounds(_outerMargin.Left, y, width, item.CurrentHeight);
                 panel.Text = item.Title;
                 // A collapsed panel shows only its title band, so its content is hidden.
