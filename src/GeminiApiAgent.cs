@@ -7,7 +7,8 @@ namespace AutocadMcpAi;
 public sealed class GeminiApiAgent
 {
     private const string DefaultModel = "gemini-3.8-flash";
-    private const string Endpoint = "https://generativelanguage.googleapis.com/v1beta/interactions";
+    private static readonly string Endpoint = (Environment.GetEnvironmentVariable("GEMINI_API_BASE_URL") is { Length: > 0 } baseUrl
+        ? baseUrl.TrimEnd('/') : "https://generativelanguage.googleapis.com/v1beta") + "/interactions";
     private const int MaxToolRounds = 12;
 
     private readonly HttpClient _http;
