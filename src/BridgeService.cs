@@ -4,15 +4,35 @@ namespace AutocadMcpAi;
 
 public sealed class BridgeService : IDisposable
 {
-    public BridgeService(IAutoCadAdapter adapter) { throw new NotImplementedException(); }
+    private readonly object _gate = new();
+    private CadDrawingJobManager? _jobs;
+
+    public BridgeService(IAutoCadAdapter adapter)
+    {
+        Adapter = adapter ?? throw new ArgumentNullException(nameof(adapter));
+    }
 
     /// <summary>The AutoCAD connection the tools use.</summary>
-    public IAutoCadAdapter Adapter => throw new NotImplementedException();
+    public IAutoCadAdapter Adapter { get; }
 
     /// <summary>The drawing-job manager of this bridge (one per bridge).</summary>
-    public CadDrawingJobManager Jobs => throw new NotImplementedException();
+    public CadDrawingJobManager Jobs
+    {
+        get { lock (_gate) return _jobs ??= new CadDrawingJobManager(this); }
+    }
 
-    public string Status() => throw new NotImplementedException();
-    public string Forward(string request) => throw new NotImplementedException();
-    public void Dispose() { }
+    /// <summary>Throws when AutoCAD cannot be reached; callers show that as DISCONNECTED.</summary>
+    public string Status() => Adapter.GetConnectionStatus();
+
+    /// <summary>Sends a LISP expression or command line to the active drawing and returns the reply.</summary>
+    public string Forward(string request)
+    {
+        if (string.IsNullOrWhiteSpace(request)) throw new ArgumentException("Arahan kosong.", nameof(request));
+        return Adapter.Execute(request);
+    }
+
+    public void Dispose()
+    {
+        lock (_gate) ((object?)_jobs as IDisposable)?.Dispose();
+    }
 }
