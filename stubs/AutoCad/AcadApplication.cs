@@ -41,8 +41,8 @@ public sealed class AcadApplication
         _queue.Add(text);
     }
 
-    /// <summary>Loads the shared drawing under a lock file, runs the action and saves it again.</summary>
-    internal T WithDrawing<T>(Func<Lisp, T> action)
+    /// <summary>Loads the shared drawing under a lock file, runs the action and saves it if asked.</summary>
+    internal T WithDrawing<T>(Func<Lisp, T> action, bool save = true)
     {
         lock (_lisp)
         {
@@ -50,7 +50,7 @@ public sealed class AcadApplication
             using var _ = Lock(file + ".lock");
             _lisp.LoadDrawing(File.Exists(file) ? File.ReadAllText(file) : "");
             try { return action(_lisp); }
-            finally { File.WriteAllText(file, _lisp.SaveDrawing()); }
+            finally { if (save) File.WriteAllText(file, _lisp.SaveDrawing()); }
         }
     }
 
@@ -82,10 +82,10 @@ public sealed class AcadDocument
 {
     private readonly AcadApplication _app;
     internal AcadDocument(AcadApplication app) => _app = app;
-    public string Name => _app.WithDrawing(l => l.GetVar("DWGNAME") as string ?? "");
+    public string Name => _app.WithDrawing(l => l.GetVar("DWGNAME") as string ?? "", false);
     /// <summary>Queues the text as if typed at the command line; it runs in the background.</summary>
     public void SendCommand(string text) => _app.Enqueue(text ?? "");
-    public object? GetVariable(string name) => _app.WithDrawing(l => l.GetVar(name));
+    public object? GetVariable(string name) => _app.WithDrawing(l => l.GetVar(name), false);
     public void SetVariable(string name, object? value) => _app.WithDrawing(l => l.SetVar(name, value));
 }
 
