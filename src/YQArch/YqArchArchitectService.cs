@@ -79,12 +79,11 @@ namespace AutocadMcpAi.YQArch
             var bathSplitY = 2500.0;
             // Only prepare, walls and openings drive YQArch commands, so only they check its
             // status. Dimensions, labels and finish go straight to the adapter and skip this round
-            // trip. If the status object has no yqarchLoaded property, the value reads as empty,
-            // which is not "LOADED", so the runtime is bootstrapped.
+            // trip. Any runtime_loaded value other than "LOADED" bootstraps the runtime.
             if ((phase == "prepare" || phase == "walls" || phase == "openings") && ensureLoaded)
             {
                 var status = _yq.Status(true);
-                var loaded = GetPropertyString(status, "yqarchLoaded");
+                var loaded = GetPropertyString(status, "runtime_loaded");
                 if (!loaded.Equals("LOADED", StringComparison.OrdinalIgnoreCase))
                     _yq.BootstrapRuntime();
             }
