@@ -1,3 +1,6 @@
+using System.Text.Json;
+using AutocadMcpAi.CAD;
+
 namespace AutocadMcpAi;
 
 /// <summary>
@@ -6,5 +9,111 @@ namespace AutocadMcpAi;
 /// </summary>
 public sealed class CadDrawingJobManager
 {
-    public CadDrawingJobManager(BridgeService bridge) { throw new NotImplementedException(); }
+    private readonly BridgeService _bridge;
+    private readonly Dictionary<string, CadDrawingJob> _jobs = new Dictionary<string, CadDrawingJob>();
+    // Every job draws into the one active drawing, so jobs run one after another in start order.
+    private readonly object _runGate = new object();
+
+    public CadDrawingJobManager(BridgeService bridge)
+    {
+        _bridge = bridge ?? throw new ArgumentNullException(nameof(bridge));
+    }
+
+    /// <summary>One drawing job; its state is read while the background run updates it.</summary>
+    public sealed class CadDrawingJob
+    {
+        public string Id { get; set; } = "";
+        public string Name { get; set; } = "";
+        /// <summary>QUEUED, RUNNING, COMPLETED or FAILED.</summary>
+        public string Status { get; set; } = "QUEUED";
+        public int TotalOperations { get; set; }
+        public int TotalChunks { get; set; }
+        public int CompletedChunks { get; set; }
+        public int Entities { get; set; }
+        public string? Error { get; set; }
+        public string? LastReply { get; set; }
+        public DateTime CreatedUtc { get; set; } = DateTime.UtcNow;
+        public DateTime? FinishedUtc { get; set; }
+    }
+
+    /// <summary>
+    /// Compiles the plan ({"plan":[ops]}) at once and queues its chunks. A plan the compiler
+    /// rejects gives a job that is already FAILED with the compiler's errors; nothing is sent.
+    /// </summary>
+    public CadDrawingJob Start(string name, string planJson)
+    {
+        var job = new CadDrawingJob
+        {
+            Id = Guid.NewGuid().ToString("N").Substring(0, 12),
+            Name = string.IsNullOrWhiteSpace(name) ? "kerja-lukisan" : name.Trim(),
+            TotalOperations = CountOperations(planJson),
+        };
+        lock (_jobs) _jobs[job.Id] = job;
+
+        PlanCompiler.CompileResult result;
+        try { result = new PlanCompiler().Compile(planJson); }
+        catch (Exception ex) { Finish(job, "Pelan tidak dapat dikompil: " + ex.Message); return job; }
+        if (!result.Ok)
+        {
+            Finish(job, "Pelan ditolak: " + string.Join("; ", result.Errors));
+            return job;
+        }
+
+        job.TotalChunks = result.Chunks.Count;
+        job.Entities = result.Entities;
+        var chunks = result.Chunks.ToList();
+        Task.Run(() => Run(job, chunks));
+        return job;
+    }
+
+    public CadDrawingJob? Get(string jobId)
+    {
+        lock (_jobs)
+            return jobId != null && _jobs.TryGetValue(jobId.Trim(), out var job) ? job : null;
+    }
+
+    private void Run(CadDrawingJob job, List<string> chunks)
+    {
+        lock (_runGate)
+        {
+            job.Status = "RUNNING";
+            try
+            {
+                for (int i = 0; i < chunks.Count; i++)
+                {
+                    string reply = _bridge.Forward(chunks[i]) ?? "";
+                    job.LastReply = reply.Length > 300 ? reply.Substring(0, 300) : reply;
+                    // AutoCAD reports a failed AutoLISP expression as "; error: ..." on its command line.
+                    if (reply.IndexOf("; error", StringComparison.OrdinalIgnoreCase) >= 0)
+                        throw new InvalidOperationException($"bahagian {i + 1}/{chunks.Count} gagal: {reply.Trim()}");
+                    job.CompletedChunks = i + 1;
+                }
+                Finish(job, null);
+            }
+            catch (Exception ex)
+            {
+                Finish(job, ex.Message);
+            }
+        }
+    }
+
+    // The error is set before the status, so a reader that sees FAILED also sees why.
+    private static void Finish(CadDrawingJob job, string? error)
+    {
+        job.Error = error;
+        job.FinishedUtc = DateTime.UtcNow;
+        job.Status = error == null ? "COMPLETED" : "FAILED";
+    }
+
+    private static int CountOperations(string planJson)
+    {
+        try
+        {
+            using var doc = JsonDocument.Parse(planJson);
+            return doc.RootElement.ValueKind == JsonValueKind.Object
+                && doc.RootElement.TryGetProperty("plan", out var plan)
+                && plan.ValueKind == JsonValueKind.Array ? plan.GetArrayLength() : 0;
+        }
+        catch (JsonException) { return 0; }
+    }
 }
