@@ -81,11 +81,10 @@ public sealed class CadDrawingJobManager
             {
                 for (int i = 0; i < chunks.Count; i++)
                 {
-                    string reply = _bridge.Forward(chunks[i]) ?? "";
+                    string reply;
+                    try { reply = _bridge.Forward(chunks[i]) ?? ""; }
+                    catch (Exception ex) { throw new InvalidOperationException($"bahagian {i + 1}/{chunks.Count} gagal: {ex.Message}"); }
                     job.LastReply = reply.Length > 300 ? reply.Substring(0, 300) : reply;
-                    // AutoCAD reports a failed AutoLISP expression as "; error: ..." on its command line.
-                    if (reply.IndexOf("; error", StringComparison.OrdinalIgnoreCase) >= 0)
-                        throw new InvalidOperationException($"bahagian {i + 1}/{chunks.Count} gagal: {reply.Trim()}");
                     job.CompletedChunks = i + 1;
                 }
                 Finish(job, null);

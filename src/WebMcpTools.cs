@@ -15,12 +15,12 @@ public sealed class WebAutoCadMcpTools
     public static string AutoCadStatus(BridgeService bridge) => AutoCadMcpTools.AutoCadStatus(bridge);
 
     [McpServerTool(Name = "cad_capabilities"), Description("Keupayaan pelayan dan planBrief: format pelan JSON yang diterima oleh start_cad_drawing_job. Baca ini sebelum membina pelan.")]
-    public static string CadCapabilities(BridgeService bridge) => AutoCadMcpTools.CadCapabilities(bridge);
+    public static string CadCapabilities(BridgeService bridge) => AutoCadMcpTools.CadCapabilities(bridge, webSafe: true);
 
     [McpServerTool(Name = "cad_plan"), Description("Tukar niat CAD dalam bahasa biasa kepada pelan langkah dan senarai dimensi yang masih perlu diberi oleh pengguna. Tidak melukis.")]
     public static string CadPlan(BridgeService bridge, [Description("Niat CAD dalam bahasa semula jadi.")] string intent,
         [Description("true = utamakan lapisan profesional dan pengesahan.")] bool professional = true) =>
-        AutoCadMcpTools.CadPlan(bridge, intent, professional);
+        AutoCadMcpTools.CadPlan(bridge, intent, professional, webSafe: true);
 
     [McpServerTool(Name = "start_cad_drawing_job"), Description("Mulakan kerja lukisan di latar belakang daripada JSON array op pelan berurutan (format dalam planBrief cad_capabilities). Pulangkan job_id; pantau dengan get_cad_drawing_job_status.")]
     public static string StartCadDrawingJob(BridgeService bridge, [Description("Nama kerja.")] string name,

@@ -68,7 +68,8 @@ public sealed class McpServerTests : IDisposable
     {
         var (mcp, _) = await StartAsync("--mcp-http-full");
         var plan = JsonNode.Parse(await mcp.CallAsync("cad_plan", new { intent = "Bina rumah 3 bilik 12m x 9m" }))!;
-        Assert.Equal(12000, (double)plan["steps"]!.AsArray().First(s => (string?)s!["tool"] == "yqarch_house_recipe")!["args"]!["width_mm"]!);
+        Assert.Equal(12000, (double)plan["dimensionsGiven"]!["width_mm"]!);
+        Assert.Equal("YQArch", (string?)plan["engine"]);
         Assert.Contains("bedroom_depth_mm", plan["dimensionsNeeded"]!.AsArray().Select(n => (string?)n));
 
         string circle = """{"plan":[{"op":"circle","center":[0,0],"radius":500},{"op":"zoom"}]}""";
