@@ -24,7 +24,7 @@ public sealed class WebAutoCadMcpTools
 
     [McpServerTool(Name = "start_cad_drawing_job"), Description("Mulakan kerja lukisan di latar belakang daripada JSON array op pelan berurutan (format dalam planBrief cad_capabilities). Pulangkan job_id; pantau dengan get_cad_drawing_job_status.")]
     public static string StartCadDrawingJob(BridgeService bridge, [Description("Nama kerja.")] string name,
-        [Description("JSON array op pelan berurutan, cth. [{\"op\":\"circle\",\"center\":[0,0],\"radius\":500},{\"op\":\"zoom\"}].")] JsonElement operations) =>
+        [Description("JSON array op pelan berurutan, cth. [{\"op\":\"circle\",\"center\":[0,0],\"radius\":500},{\"op\":\"zoom\"}].")] JsonElement[] operations) =>
         AutoCadMcpTools.StartCadDrawingJob(bridge, name, operations);
 
     [McpServerTool(Name = "get_cad_drawing_job_status"), Description("Status kerja lukisan: QUEUED, RUNNING, COMPLETED atau FAILED (dengan ralat) dan kemajuannya.")]

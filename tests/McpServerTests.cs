@@ -99,7 +99,7 @@ public sealed class McpServerTests : IDisposable
         Assert.Equal("FAILED", (string?)(await WaitForJobAsync(mcp, (string)bad["jobId"]!))["status"]);
 
         Assert.StartsWith("RALAT (get_cad_drawing_job_status)", await mcp.CallAsync("get_cad_drawing_job_status", new { job_id = "tiada" }));
-        Assert.StartsWith("RALAT (start_cad_drawing_job)", await mcp.CallAsync("start_cad_drawing_job", new { name = "x", operations = 5 }));
+        Assert.StartsWith("RALAT (start_cad_drawing_job)", await mcp.CallAsync("start_cad_drawing_job", new { name = "x", operations = Array.Empty<object>() }));
     }
 
     [Fact]
@@ -153,6 +153,30 @@ public sealed class McpServerTests : IDisposable
         Assert.Equal(24, (int)d["bound"]!);
         Assert.Empty(d["unbound"]!.AsArray());
         Assert.Empty(d["missingRegistry"]!.AsArray());
+    }
+
+    [Fact]
+    public async Task JobFailsWithTheErrorWhenAutoCadRejectsAChunk()
+    {
+        using var bridge = new BridgeService(new FailingAdapter());
+        var args = JsonNode.Parse("""{"name":"r","operations":[{"op":"rect","at":[0,0],"width":10,"height":5}]}""")!.AsObject();
+        var started = JsonNode.Parse((string)McpToolRegistry.Invoke(McpToolRegistry.Find("start_cad_drawing_job")!, args, bridge)!)!;
+        var job = bridge.Jobs.Get((string)started["jobId"]!)!;
+        for (int i = 0; i < 50 && job.Status is "QUEUED" or "RUNNING"; i++) await Task.Delay(100);
+        Assert.Equal("FAILED", job.Status);
+        Assert.Equal("bahagian 1/1 gagal: AutoCAD tidak berjalan", job.Error);
+        Assert.Equal(0, job.CompletedChunks);
+        var listed = JsonSerializer.SerializeToNode(AtomicJobReader.ListRecent(bridge.Jobs))!.AsArray().Single()!;
+        Assert.Equal("FAILED", (string?)listed["status"]);
+        Assert.Equal(1, (int)listed["total"]!);
+    }
+
+    private sealed class FailingAdapter : AutoCAD.IAutoCadAdapter
+    {
+        public string GetConnectionStatus() => throw new InvalidOperationException("AutoCAD tidak berjalan");
+        public string Execute(string request) => GetConnectionStatus();
+        public string ExecuteNoWait(string request) => GetConnectionStatus();
+        public string ExecuteSequence(string command, IReadOnlyList<string> answers) => GetConnectionStatus();
     }
 
     private static async Task<JsonNode> WaitForJobAsync(Mcp mcp, string id)
