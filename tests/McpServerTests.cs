@@ -48,6 +48,7 @@ public sealed class McpServerTests : IDisposable
         Assert.DoesNotContain("DISCONNECTED", await mcp.CallAsync("autocad_status"));
         await mcp.CallAsync("send_autocad_command", new { command = "CIRCLE 0,0 500" });
         Assert.Equal("3", await mcp.CallAsync("autocad_eval", new { lisp = "(+ 1 2)" }));
+        Assert.StartsWith("RALAT (autocad_eval): Tiada hasil", await mcp.CallAsync("autocad_eval", new { lisp = "(tiadafungsi 1)", timeout_seconds = 1 }));
         var report = JsonNode.Parse(await mcp.CallAsync("cad_verify_drawing", new { professional = true }))!;
         Assert.Equal(1, (int)report["entitiesByType"]!["CIRCLE"]!);
         Assert.Equal("PERLU_SEMAKAN", (string?)report["status"]);
