@@ -24,7 +24,7 @@ public sealed class GeminiAgentTests(StandInFixture fixture) : IDisposable
         Assert.Contains("AutoCAD   : ", output);
         int tool = output.IndexOf("[TOOL] autocad_status"), done = output.IndexOf("[DONE] autocad_status");
         Assert.True(tool >= 0 && done > tool, output);
-        Assert.Contains("Keputusan autocad_status: ", output[done..]);
+        Assert.Contains("Keputusan autocad_status: AutoCAD 1.0 (AutoCadStandIn) | lukisan aktif: ", output[done..]);
     }
 
     [Fact]
