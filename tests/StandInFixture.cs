@@ -23,12 +23,13 @@ public sealed class StandInFixture : IDisposable
             WorkingDirectory = TestHost.Build,
         };
         _process = Process.Start(psi)!;
-        _process.OutputDataReceived += (_, _) => { };
-        _process.ErrorDataReceived += (_, _) => { };
+        var output = new System.Text.StringBuilder();
+        _process.OutputDataReceived += (_, e) => { lock (output) output.AppendLine(e.Data); };
+        _process.ErrorDataReceived += (_, e) => { lock (output) output.AppendLine(e.Data); };
         _process.BeginOutputReadLine();
         _process.BeginErrorReadLine();
         if (!TestHost.WaitForHttpAsync(Url + "/health").GetAwaiter().GetResult())
-            throw new InvalidOperationException("StandInServer did not start on " + Url);
+            throw new InvalidOperationException("StandInServer did not start on " + Url + ": " + output);
     }
 
     public void Dispose()
