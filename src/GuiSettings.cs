@@ -8,8 +8,8 @@ namespace AutocadMcpAi;
 /// </summary>
 public static class GuiSettings
 {
-    // 1 keeps MainForm's design sizes (its scaling shrinks the panels but leaves their controls at
-    // their design positions, so a smaller scale must be asked for in the file).
+    // 1 keeps MainForm's design sizes. Its scaling resizes the panels and fonts but leaves the
+    // controls at their design positions, so another scale is used only when the file asks.
     public const float DefaultUiScale = 1f;
 
     public static string SettingsPath => Path.Combine(AiConnectionStore.StorageDirectory, "gui-settings.json");

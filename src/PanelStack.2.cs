@@ -26,8 +26,8 @@ sealed partial class PanelStack
                 int width = _designWidths[panel];
                 item.CurrentHeight = item.Collapsed ? item.CollapsedHeight : item.ExpandedHeight;
                 // The last panel stretches down to the visible bottom of the host (less its margin
-                // and the gap MainForm counts after each panel) when there is room, as MainForm's
-                // log section, whose text box is taller than its design height, expects.
+                // and the gap MainForm counts after each panel) when there is room, as MainForm
+                // expects of its log section.
                 if (item == _items[_items.Count - 1] && !item.Collapsed)
                 {
                     int bottom = Math.Min(_stackHost.ClientSize.Height, (_stackHost.Parent?.ClientSize.Height ?? 0) - _stackHost.Top);
