@@ -186,9 +186,9 @@ public sealed class UiHostServer
             try
             {
                 if (OperatingSystem.IsWindows())
-                    Process.Start(new ProcessStartInfo(req.path) { UseShellExecute = true });
+                    Process.Start(new ProcessStartInfo(req.path) { UseShellExecute = true })?.Dispose();
                 else
-                    Process.Start(OperatingSystem.IsMacOS() ? "open" : "xdg-open", new[] { req.path });
+                    Process.Start(OperatingSystem.IsMacOS() ? "open" : "xdg-open", new[] { req.path })?.Dispose();
                 return Results.Json(new { ok = true, path = req.path });
             }
             catch (Exception ex) { return Error(500, ex.Message); }
