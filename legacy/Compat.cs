@@ -29,9 +29,9 @@ internal static class Compat
             Environment.OSVersion.Platform == PlatformID.Win32NT ? "Autocad_MCP_Ai.exe" : "Autocad_MCP_Ai");
     }
 
-    extension(Process process)
+    extension(System.Diagnostics.Process process)
     {
-        /// <summary>Ends the process; its own children end with it (the main program watches its parent).</summary>
+        /// <summary>Ends the process (the local MCP server it is used on starts no children).</summary>
         public void Kill(bool entireProcessTree) => process.Kill();
     }
 
@@ -44,5 +44,23 @@ internal static class Compat
     extension(string)
     {
         public static string Join(char separator, params string[] values) => string.Join(separator.ToString(), values);
+    }
+}
+
+/// <summary>
+/// Mono cannot open a file, folder or web page through the desktop (shell execute fails with
+/// "Cannot find the specified file"). In the legacy build this type stands in for
+/// System.Diagnostics.Process in the shared files (it is found first by name) and hands such
+/// requests to xdg-open off Windows.
+/// </summary>
+internal sealed class Process : System.Diagnostics.Process
+{
+    public static new Process? Start(ProcessStartInfo info)
+    {
+        if (info.UseShellExecute && Environment.OSVersion.Platform == PlatformID.Unix)
+            info = new ProcessStartInfo("xdg-open", "\"" + info.FileName + "\"") { UseShellExecute = false };
+        var process = new Process { StartInfo = info };
+        process.Start();
+        return process;
     }
 }
