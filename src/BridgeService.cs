@@ -33,6 +33,5 @@ public sealed class BridgeService : IDisposable
 
     public void Dispose()
     {
-        lock (_gate) ((object?)_jobs as IDisposable)?.Dispose();
     }
 }

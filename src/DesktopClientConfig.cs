@@ -104,7 +104,7 @@ public static class DesktopClientConfig
             "USERPROFILE" or "HOME" => Environment.SpecialFolder.UserProfile,
             _ => null,
         };
-        return folder is { } f ? Environment.GetFolderPath(f) : null;
+        return folder is { } f ? Environment.GetFolderPath(f, Environment.SpecialFolderOption.DoNotVerify) : null;
     }
 
     /// <summary>The main program beside this one: Autocad_MCP_Ai.exe on Windows, the apphost elsewhere.</summary>

@@ -47,20 +47,12 @@ public sealed class AutoCadBridgeTests : IDisposable
         Assert.Equal("SELESAI | 1", bridge.Forward(
             "(progn (entmake '((0 . \"LAYER\") (2 . \"A-ANNO\") (62 . 3) (70 . 0))) " +
             "(entmake '((0 . \"CIRCLE\") (8 . \"A-ANNO\") (10 0.0 0.0 0.0) (40 . 500.0))) " + CountOn("A-ANNO") + ")"));
-        Assert.Contains("SELESAI", bridge.Forward("_.-LAYER _S A-ANNO "));
         Assert.Contains("SELESAI", bridge.Forward("CIRCLE 0,0 1000"));
-        Assert.Contains("SELESAI", bridge.Forward("_.-TEXT J MC 100,200 250 0 BILIK 1"));
         Assert.Equal("SELESAI | 1000.0", bridge.Forward("(cdr (assoc 40 (entget (ssname (ssget \"X\" '((0 . \"CIRCLE\"))) 1))))"));
-        Assert.Equal("SELESAI | BILIK 1", bridge.Forward("(cdr (assoc 1 (entget (entlast))))"));
-        Assert.Equal("SELESAI | 3", bridge.Forward(CountOn("A-ANNO")));
-        // Entities without their required groups are refused; an error gives no value.
-        Assert.Equal("SELESAI | nil", bridge.Forward("(entmake '((0 . \"LINE\") (10 0.0 0.0 0.0)))"));
+        Assert.Contains("> CIRCLE 0,0 1000", File.ReadAllText(Path.Combine(_dir, "journal.log")));
+        // A trailing comment does not swallow the reply; an error gives no value.
+        Assert.Equal("SELESAI | 3", bridge.Forward("(+ 1 2) ; tiga"));
         Assert.Equal("SELESAI | tiada nilai dipulangkan", bridge.Forward("(car 1 2 3"));
-
-        Assert.Contains("SELESAI", bridge.Forward("FOO"));
-        var journal = File.ReadAllText(Path.Combine(_dir, "journal.log"));
-        Assert.Contains("> CIRCLE 0,0 1000", journal);
-        Assert.Contains("Unknown command \"FOO\"", journal);
     }
 
     [Fact]

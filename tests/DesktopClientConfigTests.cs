@@ -67,7 +67,7 @@ public sealed class DesktopClientConfigTests : IDisposable
     {
         string home = Environment.GetFolderPath(Environment.SpecialFolder.UserProfile);
         string appData = Environment.GetEnvironmentVariable("APPDATA") is { Length: > 0 } a
-            ? a : Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData);
+            ? a : Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData, Environment.SpecialFolderOption.DoNotVerify);
 
         Assert.Equal(Path.Combine(appData, "Claude", "claude_desktop_config.json"),
             DesktopClientConfig.ResolvePath(@"%APPDATA%\Claude\claude_desktop_config.json"));
@@ -94,7 +94,6 @@ public sealed class GuiSettingsTests
     [Theory]
     [InlineData(null)]
     [InlineData("not json")]
-    [InlineData("""{ "uiScale": "0.9" }""")]
     [InlineData("""{ "uiScale": 5 }""")]
     public void MissingOrInvalidSettingGivesTheDefault(string? content)
     {

@@ -23,6 +23,7 @@ public sealed class TestHost : IDisposable
         Env["HOME"] = Home;
         Env["XDG_DATA_HOME"] = Path.Combine(Home, ".local", "share");
         Env["XDG_CONFIG_HOME"] = Path.Combine(Home, ".config");
+        Env["AUTOCAD_STANDIN_DIR"] = Path.Combine(Home, "acad");
         Env["DOTNET_CLI_TELEMETRY_OPTOUT"] = "1";
     }
 

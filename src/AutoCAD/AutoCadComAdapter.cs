@@ -14,6 +14,8 @@ public sealed class AutoCadComAdapter : IAutoCadAdapter
     // Execute gives AutoCAD this long to become idle again after the text was sent.
     private static readonly TimeSpan IdleTimeout = TimeSpan.FromSeconds(30);
     private static readonly Dictionary<string, object> DotNetApps = new(StringComparer.Ordinal);
+    // One LISP reply at a time: USERS1 is shared by every caller in the process.
+    private static readonly object ReplyGate = new();
 
     public string GetConnectionStatus()
     {
@@ -37,9 +39,14 @@ public sealed class AutoCadComAdapter : IAutoCadAdapter
             Send(app, doc, request!, wait: true);
             return "SELESAI | " + OneLine(text);
         }
-        doc.SetVariable("USERS1", "");
-        Send(app, doc, $"(setvar \"USERS1\" (vl-princ-to-string (progn {text})))", wait: true);
-        string value = Convert.ToString(doc.GetVariable("USERS1")) ?? string.Empty;
+        string value;
+        lock (ReplyGate)
+        {
+            doc.SetVariable("USERS1", "");
+            // The line break ends a trailing ; comment before the closing parentheses.
+            Send(app, doc, $"(setvar \"USERS1\" (vl-princ-to-string (progn {text}\n)))", wait: true);
+            value = Convert.ToString(doc.GetVariable("USERS1")) ?? string.Empty;
+        }
         return value.Length == 0 ? "SELESAI | tiada nilai dipulangkan" : "SELESAI | " + OneLine(value);
     }
 

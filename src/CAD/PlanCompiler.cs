@@ -407,7 +407,7 @@ public sealed class PlanCompiler
 
     private static double Number(JsonElement value, string field)
     {
-        if (value.ValueKind == JsonValueKind.Number) return value.GetDouble();
+        if (value.ValueKind == JsonValueKind.Number && !double.IsInfinity(value.GetDouble())) return value.GetDouble();
         if (value.ValueKind == JsonValueKind.String)
             throw new PlanException($"\"{field}\" ialah teks \"{value.GetString()}\", bukan nombor (formula, nama pemboleh ubah atau pemegang tempat tidak dibenarkan)");
         throw new PlanException($"\"{field}\" mesti nombor");

@@ -29,7 +29,8 @@ public sealed class AcadApplication
     public AcadState GetAcadState() => new(Volatile.Read(ref _pending) == 0);
 
     internal static string Folder => Directory.CreateDirectory(Environment.GetEnvironmentVariable("AUTOCAD_STANDIN_DIR") is { Length: > 0 } dir ? dir
-        : Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "AutoCadStandIn")).FullName;
+        : Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData,
+            Environment.SpecialFolderOption.Create), "AutoCadStandIn")).FullName;
 
     internal static void Journal(string mark, string text) =>
         File.AppendAllText(Path.Combine(Folder, "journal.log"), $"[{DateTime.Now:O}] {mark} {text.TrimEnd()}\n");
