@@ -1,3 +1,4 @@
+using System.Collections.Concurrent;
 using System.Text.Json;
 using AutocadMcpAi.CAD;
 
@@ -10,9 +11,11 @@ namespace AutocadMcpAi;
 public sealed class CadDrawingJobManager
 {
     private readonly BridgeService _bridge;
-    private readonly Dictionary<string, CadDrawingJob> _jobs = new Dictionary<string, CadDrawingJob>();
-    // Every job draws into the one active drawing, so jobs run one after another in start order.
+    // Concurrent, so Ui.AtomicJobReader can enumerate it while jobs are added.
+    private readonly ConcurrentDictionary<string, CadDrawingJob> _jobs = new ConcurrentDictionary<string, CadDrawingJob>();
+    // Every job draws into the one active drawing, so each run is chained after the one started before it.
     private readonly object _runGate = new object();
+    private Task _tail = Task.CompletedTask;
 
     public CadDrawingJobManager(BridgeService bridge)
     {
@@ -48,7 +51,7 @@ public sealed class CadDrawingJobManager
             Name = string.IsNullOrWhiteSpace(name) ? "kerja-lukisan" : name.Trim(),
             TotalOperations = CountOperations(planJson),
         };
-        lock (_jobs) _jobs[job.Id] = job;
+        _jobs[job.Id] = job;
 
         PlanCompiler.CompileResult result;
         try { result = new PlanCompiler().Compile(planJson); }
@@ -62,37 +65,31 @@ public sealed class CadDrawingJobManager
         job.TotalChunks = result.Chunks.Count;
         job.Entities = result.Entities;
         var chunks = result.Chunks.ToList();
-        Task.Run(() => Run(job, chunks));
+        lock (_runGate) _tail = _tail.ContinueWith(_ => Run(job, chunks), TaskScheduler.Default);
         return job;
     }
 
-    public CadDrawingJob? Get(string jobId)
-    {
-        lock (_jobs)
-            return jobId != null && _jobs.TryGetValue(jobId.Trim(), out var job) ? job : null;
-    }
+    public CadDrawingJob? Get(string jobId) =>
+        jobId != null && _jobs.TryGetValue(jobId.Trim(), out var job) ? job : null;
 
     private void Run(CadDrawingJob job, List<string> chunks)
     {
-        lock (_runGate)
+        job.Status = "RUNNING";
+        try
         {
-            job.Status = "RUNNING";
-            try
+            for (int i = 0; i < chunks.Count; i++)
             {
-                for (int i = 0; i < chunks.Count; i++)
-                {
-                    string reply;
-                    try { reply = _bridge.Forward(chunks[i]) ?? ""; }
-                    catch (Exception ex) { throw new InvalidOperationException($"bahagian {i + 1}/{chunks.Count} gagal: {ex.Message}"); }
-                    job.LastReply = reply.Length > 300 ? reply.Substring(0, 300) : reply;
-                    job.CompletedChunks = i + 1;
-                }
-                Finish(job, null);
+                string reply;
+                try { reply = _bridge.Forward(chunks[i]) ?? ""; }
+                catch (Exception ex) { throw new InvalidOperationException($"bahagian {i + 1}/{chunks.Count} gagal: {ex.Message}"); }
+                job.LastReply = reply.Length > 300 ? reply.Substring(0, 300) : reply;
+                job.CompletedChunks = i + 1;
             }
-            catch (Exception ex)
-            {
-                Finish(job, ex.Message);
-            }
+            Finish(job, null);
+        }
+        catch (Exception ex)
+        {
+            Finish(job, ex.Message);
         }
     }
 

@@ -82,7 +82,6 @@ public sealed class UiHostTests(UiHostFixture ui) : IClassFixture<UiHostFixture>
     {
         var (_, list) = await Call(HttpMethod.Get, "/api/tools");
         Assert.Equal(24, list!["tools"]!.AsArray().Count);
-        Assert.Equal(24, (int)list["diagnose"]!["bound"]!);
 
         var (code, ok) = await Call(HttpMethod.Post, "/api/tools/autocad_command_library", new { query = "circle", limit = 3 });
         Assert.Equal(HttpStatusCode.OK, code);

@@ -30,6 +30,9 @@ public sealed class PlanCompiler
     private const int MaxChunkLength = 1500;
 
     // The ops and the fields each accepts, exactly as the brief lists them.
+    /// <summary>The ops a plan may use.</summary>
+    public static IEnumerable<string> Ops => OpFields.Keys;
+
     private static readonly Dictionary<string, string[]> OpFields = new Dictionary<string, string[]>
     {
         ["style"] = new[] { "name", "font", "widthFactor" },

@@ -13,7 +13,9 @@ public static class UpdateService
     private const string DefaultManifestUrl = "https://updates.invalid/manifest.json";
 
     // Public half of the project's update-signing key (RSA 2048, exponent 65537). The private half
-    // lives only with the update stand-in in stubs/StandInServer.
+    // lives only with the update stand-in in stubs/StandInServer, so it is a key for trying the
+    // update path here: a release carries the public half of a key whose private half is kept
+    // out of the repository.
     private const string PublicModulus =
         "mPqSviHCkrzKGeSSpE+lu7mJpGAOz1ZvwRH5eZEUxuL+UmaSFRVl3YafZ2C6dPI8XXKeSHLtTw3UY+pUAtxmHny2P8VZuKFNyADv78KxLawyf2TZdsegvUVl8qAtLczDG2H1IYfnVpSRnpgUq+/2mrSdE5YTz8LhcaCBO3U8zBQ/fLqq2q8YhrDdLhKqvhBAvs6MCWXxqLYJ67Hs5Jqn6qlJwvX4IbIiuhVsZ07aFJ3z6T0xIjMib4z5tMsM/g/fIxnFrV9+f+Rv04aQaQzN/l19Tu3ndDFbZsAUyMFVZ84iekBChR+4kv9FNp04bpbkiZhV9TMFwT50wLCgtuyCrw==";
     private const string PublicExponent = "AQAB";

@@ -103,7 +103,7 @@ public sealed class UiHostServer
         app.MapGet("/api/status", async () => new
         {
             version = typeof(UiHostServer).Assembly.GetName().Version?.ToString(),
-            autocad = Try(() => _bridge.Status()),
+            autocad = AutoCadMcpTools.AutoCadStatus(_bridge),
             licence = LicenceInfo(),
             mcp = await McpStateAsync(),
         });
@@ -185,10 +185,7 @@ public sealed class UiHostServer
                 return Error(404, "Laluan tidak wujud: " + req.path);
             try
             {
-                if (OperatingSystem.IsWindows())
-                    Process.Start(new ProcessStartInfo(req.path) { UseShellExecute = true })?.Dispose();
-                else
-                    Process.Start(OperatingSystem.IsMacOS() ? "open" : "xdg-open", new[] { req.path })?.Dispose();
+                Process.Start(new ProcessStartInfo(req.path) { UseShellExecute = true })?.Dispose();
                 return Results.Json(new { ok = true, path = req.path });
             }
             catch (Exception ex) { return Error(500, ex.Message); }

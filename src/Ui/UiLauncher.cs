@@ -39,10 +39,7 @@ public static class UiLauncher
         {
             try
             {
-                if (OperatingSystem.IsWindows())
-                    Process.Start(new ProcessStartInfo(url) { UseShellExecute = true })?.Dispose();
-                else
-                    Process.Start(OperatingSystem.IsMacOS() ? "open" : "xdg-open", new[] { url })?.Dispose();
+                Process.Start(new ProcessStartInfo(url) { UseShellExecute = true })?.Dispose();
                 return new UiLaunchResult(UiLaunchMode.BrowserTab, "default", null, (note + " Dibuka dalam pelayar lalai.").Trim());
             }
             catch (Exception ex) { note = (note + " Pelayar lalai gagal: " + ex.Message).Trim(); }
